@@ -71,7 +71,7 @@ static class Tool
 }
 
 /// <summary>Places and removes the stand-in under /Program Files..., so these run one at a time.</summary>
-public class ClientImeTests
+public class ClientImeTests : IDisposable
 {
     const string Client = @"Citrix/ICA Client/wfica32.exe";
     static readonly string[] Folders = { "/Program Files", "/Program Files (x86)" };
@@ -85,6 +85,9 @@ public class ClientImeTests
             else File.Delete(path);
         }
     }
+
+    // No stand-in is left under /Program Files... after a test.
+    public void Dispose() => Install(false);
 
     [Theory]
     [InlineData("x86", "/Program Files/")]
