@@ -17,8 +17,9 @@ static class Tool
     public const string Wow = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\CitrixOnlinePluginPackWeb";
     public static readonly string StandIn = Path.Combine(Root, "stubs", "citrix-standin");
 
-    /// <summary>Runs the tool; returns what the stand-in printed and the event-log entry files.</summary>
-    public static (string Output, string[] Entries) Run(string folder, string arch, string? uninstallKey = null, string? uninstallString = null)
+    /// <summary>Runs the tool; returns what the stand-in printed and the event-log entry files.
+    /// Without <paramref name="canLog"/>, the event-log folder is a file, so no source can be created.</summary>
+    public static (string Output, string[] Entries) Run(string folder, string arch, string? uninstallKey = null, string? uninstallString = null, bool canLog = true)
     {
         string work = Directory.CreateTempSubdirectory().FullName;
         try
@@ -26,6 +27,7 @@ static class Tool
             string registry = Path.Combine(work, "registry"), eventLog = Path.Combine(work, "eventlog");
             SetValue(registry, Environment, "PROCESSOR_ARCHITECTURE", arch);
             if (uninstallKey != null) SetValue(registry, uninstallKey, "UninstallString", uninstallString!);
+            if (!canLog) File.WriteAllText(eventLog, "");
 
             string name = folder.Substring(4);
             var start = new ProcessStartInfo("mono", Path.Combine(Root, folder, "bin", Configuration, "net48", name + ".exe"))
@@ -107,6 +109,10 @@ public class ClientImeTests : IDisposable
         var (output, entries) = Tool.Run("001_ClientIME", "AMD64");
         Assert.Empty(output);
         Tool.AssertWarning(entries, "Win32Exception");
+
+        // Where the warning can't be logged, it is dropped: Run asserts the tool still exits 0.
+        (output, entries) = Tool.Run("001_ClientIME", "AMD64", canLog: false);
+        Assert.Empty(entries);
     }
 }
 
@@ -136,5 +142,8 @@ public class UninstallTests
         (output, entries) = Tool.Run(tool, "AMD64", Tool.Wow, Tool.StandIn + " uninstall");
         Assert.Empty(output);
         Tool.AssertWarning(entries, "ArgumentOutOfRangeException");
+
+        (output, entries) = Tool.Run(tool, "AMD64", Tool.Wow, Tool.StandIn + " uninstall", canLog: false);
+        Assert.Empty(entries);
     }
 }

@@ -49,12 +49,18 @@ namespace ClientIME
                 string sLog = "Application";
                 string sEvent = e.ToString();
                 // Creating an event source needs administrator rights, so without them logging
-                // itself can throw.
-                if (!EventLog.SourceExists(sSource))
+                // itself can throw; the failure is then dropped rather than shown.
+                try
                 {
-                    EventLog.CreateEventSource(sSource, sLog);
-                }                
-                EventLog.WriteEntry(sSource, sEvent, EventLogEntryType.Warning, 10086);
+                    if (!EventLog.SourceExists(sSource))
+                    {
+                        EventLog.CreateEventSource(sSource, sLog);
+                    }
+                    EventLog.WriteEntry(sSource, sEvent, EventLogEntryType.Warning, 10086);
+                }
+                catch (Exception)
+                {
+                }
             }
             
         }

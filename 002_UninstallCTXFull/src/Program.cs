@@ -8,7 +8,7 @@ namespace UninstallCTXFull
     {
         public static bool Isx86()
         {
-            return Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%").Length == 0;
+            return string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ProgramFiles(x86)"));
         }
         
         static void Main(string[] args)
@@ -72,15 +72,21 @@ namespace UninstallCTXFull
 
                 string issueMesage = ex.ToString();
 
-                // Check if source exists.
-                if (!EventLog.SourceExists(appLogSource))
+                try
                 {
-                    // Creating a source needs administrative rights; failure here escapes Main
-                    // unhandled.
-                    EventLog.CreateEventSource(appLogSource, appLogType);
+                    // Check if source exists.
+                    if (!EventLog.SourceExists(appLogSource))
+                    {
+                        // Creating a source needs administrative rights; without them the failure
+                        // is dropped below rather than shown.
+                        EventLog.CreateEventSource(appLogSource, appLogType);
+                    }
+                    //write to windows even viewer
+                    EventLog.WriteEntry(appLogSource, issueMesage, EventLogEntryType.Warning, 10086);
                 }
-                //write to windows even viewer
-                EventLog.WriteEntry(appLogSource, issueMesage, EventLogEntryType.Warning, 10086);
+                catch (Exception)
+                {
+                }
 
             }
 

@@ -9,7 +9,7 @@ namespace UninstallCTXWeb
 
         public static bool Isx86()
         {
-            return (string.IsNullOrEmpty(Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%")));
+            return (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ProgramFiles(x86)")));
 
         }
         /// <summary>
@@ -71,10 +71,17 @@ namespace UninstallCTXWeb
             catch (Exception ex)
             {
                 string sSource = "PELNOTEC ICA Client"; string sLog = "Application"; string sEvent = ex.ToString();
-                if (!System.Diagnostics.EventLog.SourceExists(sSource))
-                    System.Diagnostics.EventLog.CreateEventSource(sSource, sLog);
-                // Log an Entry 
-                System.Diagnostics.EventLog.WriteEntry(sSource, sEvent, System.Diagnostics.EventLogEntryType.Warning, 10086);
+                // Without the rights to create the source, the failure is dropped rather than shown.
+                try
+                {
+                    if (!System.Diagnostics.EventLog.SourceExists(sSource))
+                        System.Diagnostics.EventLog.CreateEventSource(sSource, sLog);
+                    // Log an Entry 
+                    System.Diagnostics.EventLog.WriteEntry(sSource, sEvent, System.Diagnostics.EventLogEntryType.Warning, 10086);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
     }
