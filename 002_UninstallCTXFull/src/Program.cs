@@ -15,9 +15,6 @@ namespace UninstallCTXFull
         {
             try
             {
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string CTXbasePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-
                 string UninstallerPath = string.Empty;
 
                 string UninstallerName = string.Empty;

@@ -19,10 +19,6 @@ namespace UninstallCTXWeb
         {
             try
             {
-                string logFilePath1 = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-
-                string logFilePath2 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-
                 string executeFilePath = string.Empty;
 
                 string uninstallString = string.Empty;
