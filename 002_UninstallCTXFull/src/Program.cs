@@ -17,7 +17,7 @@ namespace UninstallCTXFull
             {
                 string UninstallerPath = string.Empty;
 
-                string UninstallerName = string.Empty;
+                string UninstallString = string.Empty;
 
                 // Architecture is read from the machine environment key; any value other than
                 // "x86", including a missing one, takes the 64-bit path.
@@ -27,22 +27,22 @@ namespace UninstallCTXFull
                 {
                     // GetValue returns null when the key is missing and the default when only the
                     // value is missing, so "?? NotAvailable" covers both cases.
-                    UninstallerName = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\CitrixOnlinePluginPackWeb", "UninstallString", "NotAvailable") ?? "NotAvailable";
+                    UninstallString = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\CitrixOnlinePluginPackWeb", "UninstallString", "NotAvailable") ?? "NotAvailable";
                 }
                 else
                 {
                     // On a 64-bit system the 32-bit client registers under Wow6432Node.
-                    UninstallerName = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\CitrixOnlinePluginPackWeb", "UninstallString", "NotAvailable") ?? "NotAvailable";
+                    UninstallString = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\CitrixOnlinePluginPackWeb", "UninstallString", "NotAvailable") ?? "NotAvailable";
                 }
 
-                if (UninstallerName.Contains("uninstall"))
+                if (UninstallString.Contains("uninstall"))
                     {
-                    string str_Uins = UninstallerName.Trim();
-                    int index = str_Uins.IndexOf("/uninstall");
+                    string trimmedUninstallString = UninstallString.Trim();
+                    int index = trimmedUninstallString.IndexOf("/uninstall");
                     // The path ends one character before "/uninstall", dropping the separating
                     // space; if "uninstall" matched only in lowercase elsewhere and "/uninstall"
                     // is absent, index is -1 and Substring throws into the catch below.
-                    UninstallerPath = str_Uins.Substring(0, index-1);
+                    UninstallerPath = trimmedUninstallString.Substring(0, index-1);
 
                         ProcessStartInfo proc = new ProcessStartInfo(UninstallerPath);
                         proc.WindowStyle = ProcessWindowStyle.Normal;
