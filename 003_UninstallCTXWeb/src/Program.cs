@@ -47,12 +47,12 @@ namespace UninstallCTXWeb
                 if (uninstallString.Contains("uninstall"))
                 {
                     string uninstallstr = uninstallString.Trim();
-                    int frm = uninstallstr.IndexOf("/uninstall");
+                    int index = uninstallstr.IndexOf("/uninstall");
 
-                    // frm - 1 also drops the space before the switch, e.g. "C:\p\setup.exe
+                    // index - 1 also drops the space before the switch, e.g. "C:\p\setup.exe
                     // /uninstall" keeps "C:\p\setup.exe". If only "uninstall" without the slash
-                    // occurs, frm is -1 and Substring throws, which is logged below.
-                    executeFilePath = uninstallstr.Substring(0, frm - 1);
+                    // occurs, index is -1 and Substring throws, which is logged below.
+                    executeFilePath = uninstallstr.Substring(0, index - 1);
                     System.Diagnostics.ProcessStartInfo uninstrinfo = new System.Diagnostics.ProcessStartInfo(executeFilePath);
                     uninstrinfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal;
                     uninstrinfo.UseShellExecute = true;
